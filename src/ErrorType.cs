@@ -21,6 +21,8 @@ namespace TaldeNo
         /// 其他錯誤
         /// </summary>
         WebError,
+        UserAuthError,
+        APIServerError,
     };
 
 }

@@ -63,14 +63,9 @@ namespace TaldeNo
     /// Carries a SollanoErrorCode so callers can tell failure kinds apart without parsing the
     /// message.
     /// </summary>
-    public class EvdaNia : Exception
+    public partial class EvdaNia : Exception
     {
         SollanoErrorCode mPPError;
-        public EvdaNia(string Message, SollanoErrorCode PPError)
-            : base(Message)
-        {
-            mPPError = PPError;
-        }
         /// <summary>
         /// Returns the code given to the constructor. Abort is 0, so a default value of this enum
         /// reads as Abort.

@@ -3,19 +3,20 @@ using System;
 namespace TaldeNo
 {
     /// <summary>
-    /// Carries its own message and code in fields; the base Exception message is left at its
-    /// default.
+    /// Carries its own message and code in fields; the message is also handed to Exception.
     /// </summary>
-    class EvdaNia: Exception
+    partial class EvdaNia: Exception
     {
         public string ErrorMsg;
         public SollanoErrorCode ErrorCode;
 
         public EvdaNia() {}
         public EvdaNia(string msg, SollanoErrorCode code)
+            : base(msg)
         {
             ErrorMsg = msg;
             ErrorCode = code;
+            mPPError = code;
         }
     }
 }

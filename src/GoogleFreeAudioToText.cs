@@ -117,11 +117,11 @@ namespace TaldeNo
                             // The pieces are requested as 16-bit mono 16000 Hz wav files, which
                             // matches the content type that GetGoogleAudioToText_half declares.
                             List<string> mList = UseFFMPEG.CutAudioToAudios(null, AudioFilePath, 15,
-                                FormatType: UseFFMPEG.Outputwav,
-                                AutoAdjustVolume: UseFFMPEG.AutoAdjustVolume,
-                                BitResolution: UseFFMPEG.BitResolution16,
-                                channel: UseFFMPEG.Channel1,
-                                SampleRate: UseFFMPEG.SampleRate16000);
+                                OutputFormat: UseFFMPEG.Outputwav,
+                                VolumeAdjustment: UseFFMPEG.AutoAdjustVolume,
+                                SampleRateString: UseFFMPEG.BitResolution16,
+                                Channels: UseFFMPEG.Channel1,
+                                Frequency: UseFFMPEG.SampleRate16000);
                             if (mList.Count >= 0)
                             {
                                 // With fewer than two pieces, the missing path stays empty. That
@@ -177,7 +177,7 @@ namespace TaldeNo
                             ErrorResponse mErrResponse = new ErrorResponse();
                             mErrResponse.ErrorKey = mKey;
                             mErrResponse.mErrorType = ErrorType.SollaNoError;
-                            mErrResponse.ErrorCode = (int)SollanoErrorCode.Google_FreeContent;
+                            mErrResponse.ErrorCode = (int)SollanoErrorCode.Google_NoAudioText;
                             mErrResponse.ErrorString = mResult;
                             // Content errors pass GUID. The web and system error paths below pass
                             // null instead.
@@ -607,7 +607,7 @@ namespace TaldeNo
                 ErrorResponse mErrResponse = new ErrorResponse();
                 mErrResponse.ErrorKey = mKey;
                 mErrResponse.mErrorType = ErrorType.SollaNoError;
-                mErrResponse.ErrorCode = (int)SollanoErrorCode.Google_FreeContent;
+                mErrResponse.ErrorCode = (int)SollanoErrorCode.Google_NoAudioText;
                 mErrResponse.ErrorString = strResult;
                 ErrorMsgHandler(GUID, mErrResponse);
             }

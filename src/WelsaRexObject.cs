@@ -12,15 +12,6 @@ namespace TaldeNo
     #endregion
 
     #region Response
-    public enum ResponseType
-    {
-        Message                 = 0, 
-        Complete                = 1,
-        ConvertAudioProgress    = 2,
-        HandleAudioProgress     = 3,
-        AudioInfo               = 4, //Return audio duration
-    }
-
     public class ResponseData
     {
         public ResponseType    mResponseType;
@@ -29,14 +20,6 @@ namespace TaldeNo
         public string          AudioFile;           //convert finish audio file
         public List<string>    AudioFiles;          //Complete return all transfer files
         public double          AudioInfo;           //return duration
-    }
-
-    public enum ErrorType
-    {
-        SystemError,
-        UserAuthError,
-        APIServerError,
-        SollaNoError,
     }
 
     public class ErrorResponse
@@ -49,15 +32,6 @@ namespace TaldeNo
     #endregion
  
     #region Message queue
-    internal enum MessageType
-    {
-        ResponseType                    =   0,
-        ProgressType_AudioConvert       =   1,
-        ProgressType_AudioHandle        =   2,
-        ErrorType                       =   3,
-        ProgressType_AudioInfo          =   4,
-    }
-
     public class ConvertWorkerParameter
     {
         public const int GoogleSDK = 1;
