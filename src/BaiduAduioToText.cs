@@ -13,6 +13,20 @@ namespace TaldeNo
     internal class BaiduAduioToText
     {
         /// <summary>
+        /// 取得Token及語音辨識服務的網址
+        /// </summary>
+        static string TokenUrl = "https://openapi.baidu.com/oauth/2.0/token";
+        static string ServerUrl = "http://vop.baidu.com/server_api";
+        /// <summary>
+        /// 設定取得Token及語音辨識服務的網址
+        /// </summary>
+        public static void SetServerUrl(string TokenServerUrl, string SpeechServerUrl)
+        {
+            TokenUrl = TokenServerUrl;
+            ServerUrl = SpeechServerUrl;
+        }
+
+        /// <summary>
         /// 語音辨識(英文,中文..)
         /// </summary>
         private string RecognizeLang = "en-US";
@@ -274,7 +288,7 @@ namespace TaldeNo
             string API_KEY = TransBaiduKey.APIKey;
             string SECRET_KEY = TransBaiduKey.SecretKey;
             string HostUrl = "com.sollano.phone2pc";
-            string TokenURL = "https://openapi.baidu.com/oauth/2.0/token?grant_type=client_credentials&client_id=" +
+            string TokenURL = TokenUrl + "?grant_type=client_credentials&client_id=" +
                 API_KEY + "&client_secret=" + SECRET_KEY;
 
             string tokenResult = "";
@@ -349,7 +363,7 @@ namespace TaldeNo
 
             string TransJson = JsonConvert.SerializeObject(mBaiduParameter);
 
-            string url = "http://vop.baidu.com/server_api";
+            string url = ServerUrl;
             MyTracer.WriteLine("Audio Translate...");
             AudioReq = (HttpWebRequest)WebRequest.Create(url);
             if (DynamicMaxTimeoutInMS <= 60000)

@@ -11,7 +11,17 @@ namespace TaldeNo
 {
     internal class GoogleFreeAudioToText
     {
-
+        /// <summary>
+        /// 語音辨識服務的網址
+        /// </summary>
+        static string ServerUrl = "https://www.google.com/speech-api/v2/recognize";
+        /// <summary>
+        /// 設定語音辨識服務的網址
+        /// </summary>
+        public static void SetServerUrl(string Url)
+        {
+            ServerUrl = Url;
+        }
 
         /// <summary>
         /// 語音辨識(英文,中文,日文)
@@ -319,7 +329,7 @@ namespace TaldeNo
 
             String Key = WelsaRexObject.GetGoogleAPIKey();
             TransGoogleKey = Key;
-            string url = "https://www.google.com/speech-api/v2/recognize?output=json&lang=" + Lang + "&key=" + Key;
+            string url = ServerUrl + "?output=json&lang=" + Lang + "&key=" + Key;
 
 
             request = WebRequest.Create(url);
@@ -432,7 +442,7 @@ namespace TaldeNo
 
             String Key = WelsaRexObject.GetGoogleAPIKey();
             TransGoogleKey = Key;
-            string url = "https://www.google.com/speech-api/v2/recognize?output=json&lang=" + Lang + "&key=" + Key;
+            string url = ServerUrl + "?output=json&lang=" + Lang + "&key=" + Key;
 
 
             request = WebRequest.Create(url);

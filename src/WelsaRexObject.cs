@@ -281,6 +281,16 @@ namespace TaldeNo
            UseFFMPEG.SetffMpegFolderPath(FolderPath);
         }
 
+        public static void SetGoogleServerUrl(string Url)
+        {
+            GoogleFreeAudioToText.SetServerUrl(Url);
+        }
+
+        public static void SetBaiduServerUrl(string TokenUrl, string ServerUrl)
+        {
+            BaiduAduioToText.SetServerUrl(TokenUrl, ServerUrl);
+        }
+
         /// <summary>
         /// Deletes only the files at the top level of the temp folder; subfolders stay. Any
         /// failure, such as a file in use, is swallowed and stops the rest of the loop.

@@ -29,11 +29,16 @@ namespace TaldeNo.Tests
             return folder;
         }
 
-        /// <summary>Spoken English, stretched or cut to the given length, 16 kHz mono.</summary>
-        public static string Speech(string folder, string text, double seconds)
+        const string Text = "The quick brown fox jumps over the lazy dog. She sells sea shells by the sea shore. "
+            + "Peter Piper picked a peck of pickled peppers. How much wood would a woodchuck chuck if a woodchuck "
+            + "could chuck wood. A stitch in time saves nine. All that glitters is not gold. Every cloud has a "
+            + "silver lining. The early bird catches the worm. Actions speak louder than words.";
+
+        /// <summary>Spoken English cut to the given length (up to about 25 seconds), 16 kHz mono.</summary>
+        public static string Speech(string folder, double seconds)
         {
             string raw = Path.Combine(folder, "speech-raw.wav");
-            Run("espeak-ng", "-s 140 -w \"" + raw + "\" \"" + text + "\"");
+            Run("espeak-ng", "-s 140 -w \"" + raw + "\" \"" + Text + "\"");
             return Ffmpeg(folder, "speech.wav", "-i \"" + raw + "\" -af apad -t " + seconds + " -ar 16000 -ac 1");
         }
 
