@@ -252,16 +252,16 @@ namespace TaldeNo
                         }
                     }
 
+                    IsFinishWork = true;
+
                     /// 若是被我砍掉的
                     if (exc.Status == WebExceptionStatus.RequestCanceled)
                     {
-                        // A cancel caused by Abort ends the call quietly. No callback is raised
-                        // and IsFinishWork is not set here.
+                        // A cancel caused by Abort ends the call quietly, with no callback.
                         return true;
                     }
                     else
                     {
-                        IsFinishWork = true;
                         if (ErrorMsgHandler != null)
                         {
                             ErrorResponse mErrResponse = new ErrorResponse();

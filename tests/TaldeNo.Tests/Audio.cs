@@ -39,18 +39,18 @@ namespace TaldeNo.Tests
         {
             string raw = Path.Combine(folder, "speech-raw.wav");
             Run("espeak-ng", "-s 140 -w \"" + raw + "\" \"" + Text + "\"");
-            return Ffmpeg(folder, "speech.wav", "-i \"" + raw + "\" -af apad -t " + seconds + " -ar 16000 -ac 1");
+            return Ffmpeg(folder, "speech-" + seconds + ".wav", "-i \"" + raw + "\" -af apad -t " + seconds + " -ar 16000 -ac 1");
         }
 
         /// <summary>A 440 Hz tone at half of full scale, so its peak is -6 dB.</summary>
         public static string Tone(string folder, double seconds)
         {
-            return Ffmpeg(folder, "tone.wav", "-f lavfi -i \"aevalsrc=0.5*sin(2*PI*440*t):s=16000:d=" + seconds + "\"");
+            return Ffmpeg(folder, "tone-" + seconds + ".wav", "-f lavfi -i \"aevalsrc=0.5*sin(2*PI*440*t):s=16000:d=" + seconds + "\"");
         }
 
         public static string Silence(string folder, double seconds)
         {
-            return Ffmpeg(folder, "silence.wav", "-f lavfi -i \"anullsrc=r=16000:cl=mono\" -t " + seconds);
+            return Ffmpeg(folder, "silence-" + seconds + ".wav", "-f lavfi -i \"anullsrc=r=16000:cl=mono\" -t " + seconds);
         }
 
         static string Ffmpeg(string folder, string name, string input)

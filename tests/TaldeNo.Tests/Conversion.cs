@@ -22,6 +22,8 @@ namespace TaldeNo.Tests
         readonly SpeechServer Server;
         readonly List<ResponseData> AllResponses = new List<ResponseData>();
         readonly List<ErrorResponse> AllErrors = new List<ErrorResponse>();
+        /// <summary>Called on each response, as the caller's own handler would be.</summary>
+        public Action<ResponseData> OnResponse = response => { };
 
         public Conversion()
         {
@@ -34,7 +36,12 @@ namespace TaldeNo.Tests
             WelsaRexObject.SetGoogleServerUrl(Address + "speech-api/v2/recognize");
             WelsaRexObject.SetBaiduServerUrl(Address + "oauth/2.0/token", Address + "server_api");
             Converter.Init(
-                (guid, response) => { lock (AllResponses) AllResponses.Add(response); },
+                (guid, response) =>
+                {
+                    lock (AllResponses)
+                        AllResponses.Add(response);
+                    OnResponse(response);
+                },
                 (guid, error) => { lock (AllErrors) AllErrors.Add(error); });
         }
 
@@ -91,7 +98,6 @@ namespace TaldeNo.Tests
 
         public void Dispose()
         {
-            Converter.AbortConvertAudioToText();
             Converter.UnInit();
             Server.Stop();
         }
