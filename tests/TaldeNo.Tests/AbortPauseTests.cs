@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Threading;
 using Xunit;
@@ -40,6 +39,25 @@ namespace TaldeNo.Tests
             }
         }
 
+        /// <summary>Calls the action once, on the first response of the given type.</summary>
+        static void OnFirst(Conversion run, ResponseType type, Action action)
+        {
+            int seen = 0;
+            run.OnResponse = response =>
+            {
+                if (response.mResponseType == type && Interlocked.Exchange(ref seen, 1) == 0)
+                    action();
+            };
+        }
+
+        /// <summary>Pauses while the recording is cut, so the worker stops after the first clip.</summary>
+        static void StartAndPauseAfterTheFirstClip(Conversion run)
+        {
+            OnFirst(run, ResponseType.AudioInfo, () => run.Converter.PauseConvertAudioToText(true));
+            run.Start(Audio.Speech(run.Folder, 12), ConvertWorkerParameter.GoogleSDK, 5);
+            Conversion.WaitFor(() => run.Responses(ResponseType.Message).Count > 0, 30);
+        }
+
         static void AssertAbortedAndReady(Conversion run, string recording, int service)
         {
             ErrorResponse error = run.WaitForErrorAndNoComplete(30);
@@ -63,8 +81,7 @@ namespace TaldeNo.Tests
             {
                 WelsaRexObject.SetGoogleServerUrl(silent.Address + "speech-api/v2/recognize");
                 WelsaRexObject.SetBaiduServerUrl(run.Address + "oauth/2.0/token", silent.Address + "server_api");
-                string recording = Audio.Speech(run.Folder, 12);
-                run.Start(recording, service, 5);
+                run.Start(Audio.Speech(run.Folder, 12), service, 5);
 
                 Assert.True(silent.Arrived.WaitOne(30000));
                 run.Converter.AbortConvertAudioToText();
@@ -78,11 +95,7 @@ namespace TaldeNo.Tests
         {
             using (Conversion run = new Conversion())
             {
-                run.OnResponse = response =>
-                {
-                    if (response.mResponseType == ResponseType.HandleAudioProgress && response.ResponsePercentage == 0)
-                        run.Converter.AbortConvertAudioToText();
-                };
+                OnFirst(run, ResponseType.HandleAudioProgress, run.Converter.AbortConvertAudioToText);
                 run.Start(Audio.Speech(run.Folder, 25), ConvertWorkerParameter.GoogleSDK, 1);
 
                 AssertAbortedAndReady(run, Audio.Speech(run.Folder, 3), ConvertWorkerParameter.GoogleSDK);
@@ -96,11 +109,7 @@ namespace TaldeNo.Tests
         {
             using (Conversion run = new Conversion())
             {
-                run.OnResponse = response =>
-                {
-                    if (response.mResponseType == ResponseType.ConvertAudioProgress)
-                        run.Converter.AbortConvertAudioToText();
-                };
+                OnFirst(run, ResponseType.ConvertAudioProgress, run.Converter.AbortConvertAudioToText);
                 run.Start(Audio.Speech(run.Folder, 12), ConvertWorkerParameter.BaiduSDK, 5);
 
                 AssertAbortedAndReady(run, Audio.Speech(run.Folder, 3), ConvertWorkerParameter.BaiduSDK);
@@ -112,21 +121,11 @@ namespace TaldeNo.Tests
         {
             using (Conversion run = new Conversion())
             {
-                run.OnResponse = response =>
-                {
-                    if (response.mResponseType == ResponseType.Message)
-                        run.Converter.PauseConvertAudioToText(true);
-                };
-                run.Start(Audio.Speech(run.Folder, 12), ConvertWorkerParameter.GoogleSDK, 5);
+                StartAndPauseAfterTheFirstClip(run);
 
-                Conversion.WaitFor(() => run.Responses(ResponseType.Message).Count > 0, 30);
-                run.OnResponse = response => { };
-                // Past the wait between clips, so a clip already on its way has arrived.
-                Thread.Sleep(10000);
-                int sent = run.Responses(ResponseType.Message).Count;
-                Assert.InRange(sent, 1, 2);
-                Thread.Sleep(4000);
-                Assert.Equal(sent, run.Responses(ResponseType.Message).Count);
+                // Longer than the wait between clips and a clip's recognition.
+                Thread.Sleep(8000);
+                Assert.Single(run.Responses(ResponseType.Message));
                 Assert.Empty(run.Responses(ResponseType.Complete));
 
                 run.Converter.PauseConvertAudioToText(false);
@@ -140,17 +139,13 @@ namespace TaldeNo.Tests
         {
             using (Conversion run = new Conversion())
             {
-                run.OnResponse = response =>
-                {
-                    if (response.mResponseType == ResponseType.Message)
-                        run.Converter.PauseConvertAudioToText(true);
-                };
-                run.Start(Audio.Speech(run.Folder, 12), ConvertWorkerParameter.GoogleSDK, 5);
-                Conversion.WaitFor(() => run.Responses(ResponseType.Message).Count > 0, 30);
+                StartAndPauseAfterTheFirstClip(run);
 
                 run.Converter.AbortConvertAudioToText();
 
                 AssertAbortedAndReady(run, Audio.Speech(run.Folder, 3), ConvertWorkerParameter.GoogleSDK);
+                // The paused run's first clip and the new run's one clip.
+                Assert.Equal(2, run.Responses(ResponseType.Message).Count);
             }
         }
     }
