@@ -78,13 +78,15 @@ namespace TaldeNo
         /// </summary>
         public void Abort()
         {
-            if (req != null)
+            WebRequest Current = req;
+            if (Current != null)
             {
-                req.Abort();
+                Current.Abort();
             }
-            if (AudioReq != null)
+            Current = AudioReq;
+            if (Current != null)
             {
-                AudioReq.Abort();
+                Current.Abort();
             }
         }
 
@@ -254,7 +256,7 @@ namespace TaldeNo
                         }
                         if (win32Exception != null)
                         {
-                            int nativeErrorCode = win32Exception.ErrorCode;
+                            int nativeErrorCode = win32Exception.NativeErrorCode;
                             mErrResponse.ErrorCode = nativeErrorCode;
                         }
                         else
@@ -411,9 +413,9 @@ namespace TaldeNo
                     SimpleText = mBaiduResponse.result[0];
                 }
             }
-            catch (Exception exc)
+            catch (Exception)
             {
-                throw exc;
+                throw;
             }
 
 

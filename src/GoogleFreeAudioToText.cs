@@ -67,9 +67,10 @@ namespace TaldeNo
 
         public void Abort()
         {
-            if (request != null)
+            WebRequest Current = request;
+            if (Current != null)
             {
-                request.Abort();
+                Current.Abort();
             }
         }
 
@@ -297,7 +298,7 @@ namespace TaldeNo
                         }
                         if (win32Exception != null)
                         {
-                            int nativeErrorCode = win32Exception.ErrorCode;
+                            int nativeErrorCode = win32Exception.NativeErrorCode;
                             mErrResponse.ErrorCode = nativeErrorCode;
                         }
                         else

@@ -22,12 +22,17 @@ namespace TaldeNo
         }
 
         /// <summary>
-        /// Write uses the writer that WriteLine always sets to null, so a call here throws unless a
-        /// writer happens to be open.
+        /// Opens, appends and closes as WriteLine does, with no line end.
         /// </summary>
         public override void Write(string s)
         {
+            if (sw == null)
+            {
+                sw = new StreamWriter(logPath, true);
+            }
             sw.Write("[" + DateTime.Now + "] " + s + ",");
+            sw.Close();
+            sw = null;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.ComponentModel;
+using System.Globalization;
 
 namespace TaldeNo
 {
@@ -142,6 +143,7 @@ namespace TaldeNo
                     MyTracer.WriteLine(Output);
                 }
                 execCmd.WaitForExit();
+                execCmd.Close();
                 if ((IsMatch1 == false) || (IsMatch2 == false))
                 {
                     MyTracer.WriteLine("Does not find ffmpeg version string :"+IsMatch1.ToString()+","+ IsMatch2.ToString());
@@ -199,6 +201,7 @@ namespace TaldeNo
                         MyTracer.WriteLine(Commands[idx] + "," + Output);
                     }
                     execCmd.WaitForExit();
+                    execCmd.Close();
                     if ((IsMatch1 == false) || (IsMatch2 == false) || (IsMatch0 == false))
                     {
                         MyTracer.WriteLine("Failure ffMpeg Command :"+Commands[idx] + "," + IsMatch1.ToString() + "," + IsMatch2.ToString() + "," + IsMatch0.ToString());
@@ -269,15 +272,15 @@ namespace TaldeNo
                             string Hour_Str = Times[0];
                             string Minute_Str = Times[1];
                             string Second_Str = Times[2];
-                            // Double.Parse uses the current culture, so the decimal point in
-                            // seconds depends on the machine's locale.
-                            Hour = Double.Parse(Hour_Str);
-                            Minute = Double.Parse(Minute_Str);
-                            Second = Double.Parse(Second_Str);
+                            // ffmpeg always writes a decimal point, whatever the machine's locale.
+                            Hour = Double.Parse(Hour_Str, CultureInfo.InvariantCulture);
+                            Minute = Double.Parse(Minute_Str, CultureInfo.InvariantCulture);
+                            Second = Double.Parse(Second_Str, CultureInfo.InvariantCulture);
                         }
                     }
                 }
                 execCmd.WaitForExit();
+                execCmd.Close();
                 MyTracer.WriteLine("GetAudioDuration... : " + Hour + "," + Minute + "," + Second);
                 // The values start at -1, so a negative part means no time line was parsed; the
                 // last stderr line then goes into the exception.
@@ -325,13 +328,17 @@ namespace TaldeNo
                         if (pos1 != -1)
                         {
                             Output = Output.Substring(0, pos1);
-                            // Returns on the first match while ffmpeg may still be writing stderr;
-                            // WaitForExit is never reached on this path.
-                            return Double.Parse(Output);
+                            // The rest of stderr is read so that ffmpeg can end before it is released.
+                            double MaxVolume = Double.Parse(Output, CultureInfo.InvariantCulture);
+                            execCmd.StandardError.ReadToEnd();
+                            execCmd.WaitForExit();
+                            execCmd.Close();
+                            return MaxVolume;
                         }
                     }
                 }
                 execCmd.WaitForExit();
+                execCmd.Close();
                 // Reached when stderr ends with no max_volume line.
                 throw new Exception("Does Not Fild Max Volume");
             }
@@ -452,11 +459,11 @@ namespace TaldeNo
                     // A positive value is a linear factor with no unit, such as 1.5; the automatic
                     // branch below passes decibels instead.
                     if (VolumeAdjustment > 0)
-                        sCmd += " -af \"volume=" + VolumeAdjustment + "\"";
+                        sCmd += " -af \"volume=" + VolumeAdjustment.ToString(CultureInfo.InvariantCulture) + "\"";
                     else if ((VolumeAdjustment != NotAdjustVolume) && (MaxVolume < 0))
                     {
                         double nVol = 0 - MaxVolume; //-5=>5,-3=>3
-                        sCmd += " -af \"volume=" + nVol + "dB\"";
+                        sCmd += " -af \"volume=" + nVol.ToString(CultureInfo.InvariantCulture) + "dB\"";
                     }
                     sCmd += " -y";
 
@@ -482,10 +489,12 @@ namespace TaldeNo
                         if (Output.IndexOf("does not contain any stream") != -1)
                         {
                             //檔案錯誤
+                            execCmd.Close();
                             throw new EvdaNia("Invalid Audio File Format : " + Output, SollanoErrorCode.AudioConvert_InvalidAudioFile);
                         }
                     }
                     execCmd.WaitForExit();
+                    execCmd.Close();
                     StartSecond += MaxSeconds;
 
                     // Abort is checked only between clips, so a clip that is running always

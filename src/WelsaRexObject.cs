@@ -102,14 +102,11 @@ namespace TaldeNo
         /// <summary>
         /// Constants are passed as they stand to the service as the language code.
         /// </summary>
-        public const string LANG_Basque_Spain                       = "en-ES"  ;
+        public const string LANG_Basque_Spain                       = "eu-ES"  ;
         public const string LANG_Filipino_Philippines               = "fil-PH" ;
         public const string LANG_French_Canada                      = "fr-CA"  ;
         public const string LANG_French_France                      = "fr-FR"  ;
-        /// <summary>
-        /// The value contains a trailing space, which is passed along as written.
-        /// </summary>
-        public const string LANG_Galician_Spain                     = "gl-ES " ;
+        public const string LANG_Galician_Spain                     = "gl-ES"  ;
         public const string LANG_Croatian_Croatia                   = "hr-HR"  ;
         public const string LANG_Zulu_South_Africa                  = "zu-ZA"  ;
         public const string LANG_Icelandic_Iceland                  = "is-IS"  ;
@@ -360,10 +357,13 @@ namespace TaldeNo
         public void AbortConvertAudioToText()
         {
             IsAbortConvert = true;
-            if (TransObj != null)
-                TransObj.Abort();
-            if (TransObj_Baidu != null)
-                TransObj_Baidu.Abort();
+            // The worker may set either field to null at any moment, so each is read once.
+            GoogleFreeAudioToText Google = TransObj;
+            if (Google != null)
+                Google.Abort();
+            BaiduAduioToText Baidu = TransObj_Baidu;
+            if (Baidu != null)
+                Baidu.Abort();
         }
         #endregion
 
@@ -756,7 +756,7 @@ namespace TaldeNo
                         Ex_Win32 = Ex.InnerException as Win32Exception;
                     if (Ex_Win32 != null)
                     {
-                        int code = Ex_Win32.ErrorCode;
+                        int code = Ex_Win32.NativeErrorCode;
                         MsgObj.ErrorCode = code;
                     }
                     else

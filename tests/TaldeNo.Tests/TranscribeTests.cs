@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Stubs;
 using Xunit;
@@ -48,6 +49,20 @@ namespace TaldeNo.Tests
                 Assert.Equal(new[] { recording }, run.WaitForComplete(30, 1).AudioFiles);
                 Assert.Equal(recording, Assert.Single(run.Responses(ResponseType.Message)).AudioFile);
                 Assert.Empty(run.Responses(ResponseType.HandleAudioProgress));
+            }
+        }
+
+        [Theory]
+        [InlineData(GoogleAudioLang.LANG_Basque_Spain, "eu-ES")]
+        [InlineData(GoogleAudioLang.LANG_Galician_Spain, "gl-ES")]
+        public void AsksTheServiceForTheLanguageOfTheCallersConstant(string lang, string code)
+        {
+            using (Conversion run = new Conversion())
+            {
+                run.Converter.ConvertAudioToText(Audio.Speech(run.Folder, 3), lang, ConvertWorkerParameter.GoogleSDK, 0, false);
+
+                run.WaitForComplete(30, 1);
+                Assert.Contains("lang=" + code + Environment.NewLine, File.ReadAllText(WelsaRexObjectTests.Logs()[0]));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Xunit;
 
@@ -50,6 +51,29 @@ namespace TaldeNo.Tests
                 total += UseFFMPEG.GetAudioDuration(clip);
             }
             Assert.Equal(25, total, 1);
+        }
+
+        [Fact]
+        public void ReadsAndWritesFfmpegsDecimalPointsUnderACommaLocale()
+        {
+            UseFFMPEG.SetffMpegFolderPath(Audio.StubsFolder);
+            UseFFMPEG.SetTmpWorkDirectory(Folder);
+            string recording = Audio.Tone(Folder, 4.5);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(4.5, UseFFMPEG.GetAudioDuration(recording), 1);
+                Assert.Equal(-6, UseFFMPEG.GetMaxVolume(recording), 0);
+
+                // A gain of 1.5 lifts the -6 dB peak by 3.5 dB.
+                string clip = Assert.Single(UseFFMPEG.CutAudioToAudios(null, recording, 10, UseFFMPEG.Outputwav, 1.5));
+                Assert.Equal(-2.5, UseFFMPEG.GetMaxVolume(clip), 0);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

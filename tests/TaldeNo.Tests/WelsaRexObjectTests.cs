@@ -34,7 +34,7 @@ namespace TaldeNo.Tests
             Assert.Contains("Check Version", File.ReadAllText(logs[0]));
         }
 
-        static string[] Logs()
+        internal static string[] Logs()
         {
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             return Directory.Exists(appData) ? Directory.GetFiles(appData, "TaldeNo.log", SearchOption.AllDirectories) : new string[0];
