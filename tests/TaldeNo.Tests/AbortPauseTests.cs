@@ -58,7 +58,7 @@ namespace TaldeNo.Tests
             Conversion.WaitFor(() => run.Responses(ResponseType.Message).Count > 0, 30);
         }
 
-        static void AssertAbortedAndReady(Conversion run, string recording, int service)
+        static void AssertAbortedAndReady(Conversion run, int service)
         {
             ErrorResponse error = run.WaitForErrorAndNoComplete(30);
             Assert.Equal(ErrorType.SollaNoError, error.mErrorType);
@@ -67,7 +67,7 @@ namespace TaldeNo.Tests
 
             WelsaRexObject.SetGoogleServerUrl(run.Address + "speech-api/v2/recognize");
             WelsaRexObject.SetBaiduServerUrl(run.Address + "oauth/2.0/token", run.Address + "server_api");
-            Assert.Equal(APIRetCode.Success, run.Start(recording, service, 0, false));
+            Assert.Equal(APIRetCode.Success, run.Start(Audio.Speech(run.Folder, 3), service, 0, false));
             run.WaitForComplete(30, 1);
         }
 
@@ -86,7 +86,7 @@ namespace TaldeNo.Tests
                 Assert.True(silent.Arrived.WaitOne(30000));
                 run.Converter.AbortConvertAudioToText();
 
-                AssertAbortedAndReady(run, Audio.Speech(run.Folder, 3), service);
+                AssertAbortedAndReady(run, service);
             }
         }
 
@@ -98,7 +98,7 @@ namespace TaldeNo.Tests
                 OnFirst(run, ResponseType.HandleAudioProgress, run.Converter.AbortConvertAudioToText);
                 run.Start(Audio.Speech(run.Folder, 25), ConvertWorkerParameter.GoogleSDK, 1);
 
-                AssertAbortedAndReady(run, Audio.Speech(run.Folder, 3), ConvertWorkerParameter.GoogleSDK);
+                AssertAbortedAndReady(run, ConvertWorkerParameter.GoogleSDK);
                 // The cut stopped short of its 25 clips.
                 Assert.InRange(Directory.GetFiles(Path.Combine(run.Folder, "clips")).Length, 1, 24);
             }
@@ -112,7 +112,7 @@ namespace TaldeNo.Tests
                 OnFirst(run, ResponseType.ConvertAudioProgress, run.Converter.AbortConvertAudioToText);
                 run.Start(Audio.Speech(run.Folder, 12), ConvertWorkerParameter.BaiduSDK, 5);
 
-                AssertAbortedAndReady(run, Audio.Speech(run.Folder, 3), ConvertWorkerParameter.BaiduSDK);
+                AssertAbortedAndReady(run, ConvertWorkerParameter.BaiduSDK);
             }
         }
 
@@ -143,7 +143,7 @@ namespace TaldeNo.Tests
 
                 run.Converter.AbortConvertAudioToText();
 
-                AssertAbortedAndReady(run, Audio.Speech(run.Folder, 3), ConvertWorkerParameter.GoogleSDK);
+                AssertAbortedAndReady(run, ConvertWorkerParameter.GoogleSDK);
                 // The paused run's first clip and the new run's one clip.
                 Assert.Equal(2, run.Responses(ResponseType.Message).Count);
             }
