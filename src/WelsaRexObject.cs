@@ -193,7 +193,7 @@ namespace TaldeNo
         private BackgroundWorker    ConvertWorker = null;
 
         private GoogleFreeAudioToText TransObj = null;
-        private BaiduAduioToText      TransObj_Baidu = null;
+        private BaiduAudioToText      TransObj_Baidu = null;
 
         private static bool IsAbortConvert = false;
         private static bool IsPauseConvert = false;
@@ -285,7 +285,7 @@ namespace TaldeNo
 
         public static void SetBaiduServerUrl(string TokenUrl, string ServerUrl)
         {
-            BaiduAduioToText.SetServerUrl(TokenUrl, ServerUrl);
+            BaiduAudioToText.SetServerUrl(TokenUrl, ServerUrl);
         }
 
         /// <summary>
@@ -361,7 +361,7 @@ namespace TaldeNo
             GoogleFreeAudioToText Google = TransObj;
             if (Google != null)
                 Google.Abort();
-            BaiduAduioToText Baidu = TransObj_Baidu;
+            BaiduAudioToText Baidu = TransObj_Baidu;
             if (Baidu != null)
                 Baidu.Abort();
         }
@@ -645,7 +645,7 @@ namespace TaldeNo
                         break;
                         case (ConvertWorkerParameter.BaiduSDK):
                         {
-                            TransObj_Baidu = new BaiduAduioToText();
+                            TransObj_Baidu = new BaiduAudioToText();
                             TransObj_Baidu.Init();
 
                             //All call back to this

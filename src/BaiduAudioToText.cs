@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace TaldeNo
 {
-    internal class BaiduAduioToText
+    internal class BaiduAudioToText
     {
         /// <summary>
         /// 取得Token及語音辨識服務的網址
