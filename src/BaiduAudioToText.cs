@@ -289,7 +289,7 @@ namespace TaldeNo
 
             string API_KEY = TransBaiduKey.APIKey;
             string SECRET_KEY = TransBaiduKey.SecretKey;
-            string HostUrl = "com.sollano.phone2pc";
+            string Cuid = "com.sollano.phone2pc";
             string TokenURL = TokenUrl + "?grant_type=client_credentials&client_id=" +
                 API_KEY + "&client_secret=" + SECRET_KEY;
 
@@ -352,15 +352,15 @@ namespace TaldeNo
             // The whole file is loaded into memory and base64 encoded. len is the raw byte count,
             // not the encoded length. For example, a 32000-byte file gives len 32000 and a
             // 42668-character speech string.
-            string PathByte = Convert.ToBase64String(File.ReadAllBytes(AudioFilePath));
+            string SpeechBase64 = Convert.ToBase64String(File.ReadAllBytes(AudioFilePath));
 
             mBaiduParameter.format = "wav";
             mBaiduParameter.rate = 16000;
             mBaiduParameter.channel = 1;
             mBaiduParameter.token = access_token;
-            mBaiduParameter.cuid = HostUrl;
+            mBaiduParameter.cuid = Cuid;
             mBaiduParameter.len = (int)fileInfo.Length;
-            mBaiduParameter.speech = PathByte;
+            mBaiduParameter.speech = SpeechBase64;
             mBaiduParameter.lan = Lang;
 
             string TransJson = JsonConvert.SerializeObject(mBaiduParameter);

@@ -154,10 +154,10 @@ namespace TaldeNo
                         }
 
                         MyTracer.WriteLine("Prev GetGoogleAudioToText_half");
-                        string mRecward1 = "";
+                        string mHalfResult1 = "";
                         if (Sub_AudioFilePath1 != null && Sub_AudioFilePath1.Length > 0 && File.Exists(Sub_AudioFilePath1))
                         {
-                            mRecward1 = GetGoogleAudioToText_half(Sub_AudioFilePath1, RecognizeLang, ref mKey, ref DynamicMaxTimeoutInMS);
+                            mHalfResult1 = GetGoogleAudioToText_half(Sub_AudioFilePath1, RecognizeLang, ref mKey, ref DynamicMaxTimeoutInMS);
                         }
                         else
                         {
@@ -166,10 +166,10 @@ namespace TaldeNo
                         // Waits 5 seconds between the two half requests.
                         Thread.Sleep(5000);
                         MyTracer.WriteLine("Post GetGoogleAudioToText_half");
-                        string mRecward2 = "";
+                        string mHalfResult2 = "";
                         if (Sub_AudioFilePath2 != null && Sub_AudioFilePath2.Length > 0 && File.Exists(Sub_AudioFilePath2))
                         {
-                            mRecward2 = GetGoogleAudioToText_half(Sub_AudioFilePath2, RecognizeLang, ref mKey, ref DynamicMaxTimeoutInMS);
+                            mHalfResult2 = GetGoogleAudioToText_half(Sub_AudioFilePath2, RecognizeLang, ref mKey, ref DynamicMaxTimeoutInMS);
                         }
                         else
                         {
@@ -178,7 +178,7 @@ namespace TaldeNo
 
                         // The halves are joined with a space. If both are empty, the trimmed
                         // result is empty and the error branch runs.
-                        string mResult = mRecward1 + " " + mRecward2;
+                        string mResult = mHalfResult1 + " " + mHalfResult2;
 
                         // This is set before either callback, so a handler that polls IsFinished
                         // already sees true.

@@ -127,26 +127,26 @@ namespace TaldeNo
                 execCmd.Start();
 
                 string Output = "";
-                bool IsMatch1 = false;
-                bool IsMatch2 = false;
+                bool IsMatchName = false;
+                bool IsMatchVersion = false;
                 // The version banner goes to standard output; both "ffmpeg" and "version" must
                 // show up somewhere in it.
                 while (execCmd.StandardOutput.EndOfStream == false)
                 {
                     Output = execCmd.StandardOutput.ReadLine();
                     if ((Output.IndexOf("ffmpeg") != -1) || (Output.IndexOf("FFmpeg") != -1))
-                        IsMatch1 = true;
+                        IsMatchName = true;
 
                     if ((Output.IndexOf("version") != -1) || (Output.IndexOf("Version") != -1))
-                        IsMatch2 = true;
+                        IsMatchVersion = true;
 
                     MyTracer.WriteLine(Output);
                 }
                 execCmd.WaitForExit();
                 execCmd.Close();
-                if ((IsMatch1 == false) || (IsMatch2 == false))
+                if ((IsMatchName == false) || (IsMatchVersion == false))
                 {
-                    MyTracer.WriteLine("Does not find ffmpeg version string :"+IsMatch1.ToString()+","+ IsMatch2.ToString());
+                    MyTracer.WriteLine("Does not find ffmpeg version string :"+IsMatchName.ToString()+","+ IsMatchVersion.ToString());
                     return false;
                 }
             }
@@ -185,26 +185,26 @@ namespace TaldeNo
                     execCmd.Start();
 
                     string Output = "";
-                    bool IsMatch0 = false;
-                    bool IsMatch1 = false;
-                    bool IsMatch2 = false;
+                    bool IsMatchInvalidArgument = false;
+                    bool IsMatchName = false;
+                    bool IsMatchVersion = false;
                     while (execCmd.StandardError.EndOfStream == false)
                     {
                         Output = execCmd.StandardError.ReadLine();
                         if (Output.IndexOf("Invalid argument") != -1)
-                            IsMatch0 = true;
+                            IsMatchInvalidArgument = true;
                         if ((Output.IndexOf("ffmpeg") != -1) || (Output.IndexOf("FFmpeg") != -1))
-                            IsMatch1 = true;
+                            IsMatchName = true;
 
                         if ((Output.IndexOf("version") != -1) || (Output.IndexOf("Version") != -1))
-                            IsMatch2 = true;
+                            IsMatchVersion = true;
                         MyTracer.WriteLine(Commands[idx] + "," + Output);
                     }
                     execCmd.WaitForExit();
                     execCmd.Close();
-                    if ((IsMatch1 == false) || (IsMatch2 == false) || (IsMatch0 == false))
+                    if ((IsMatchName == false) || (IsMatchVersion == false) || (IsMatchInvalidArgument == false))
                     {
-                        MyTracer.WriteLine("Failure ffMpeg Command :"+Commands[idx] + "," + IsMatch1.ToString() + "," + IsMatch2.ToString() + "," + IsMatch0.ToString());
+                        MyTracer.WriteLine("Failure ffMpeg Command :"+Commands[idx] + "," + IsMatchName.ToString() + "," + IsMatchVersion.ToString() + "," + IsMatchInvalidArgument.ToString());
                         return false;
                     }
                 }
@@ -239,7 +239,7 @@ namespace TaldeNo
 
                 execCmd.Start();
                 string Output = "";
-                string Output1 = "Not Find Duration";
+                string LastOutput = "Not Find Duration";
                 double Hour = -1;
                 double Minute = -1;
                 double Second = -1;
@@ -249,7 +249,7 @@ namespace TaldeNo
                     Output = execCmd.StandardError.ReadLine();
 
                     MyTracer.WriteLine("GetAudioDuration... : " + Output);
-                    Output1 = Output;
+                    LastOutput = Output;
                     // Header lines are skipped so a " time=" inside stream metadata is not taken
                     // as a duration.
                     if ((Output.IndexOf("Input") != -1) || (Output.IndexOf("Output")!=-1))
@@ -289,7 +289,7 @@ namespace TaldeNo
                     return Hour * 3600 + Minute * 60 + Second;
                 }
                 else
-                    throw new EvdaNia(Output1,SollanoErrorCode.AudioConvert_InvalidAudioFile);
+                    throw new EvdaNia(LastOutput,SollanoErrorCode.AudioConvert_InvalidAudioFile);
             }
             catch (Exception ex)
             {
@@ -420,32 +420,32 @@ namespace TaldeNo
                 {
                     MyTracer.WriteLine("Start To Cut File[" + idx + "]...");
                     int ReTryTime = 0;
-                    string OuputFilePath = "";
+                    string OutputFilePath = "";
                     // A new GUID is drawn while the name already exists; after 11 retries the last
                     // name is used even if the file exists, and -y will overwrite it.
                     while (true)
                     {
                         Guid UniqueID = Guid.NewGuid();
                        
-                        OuputFilePath = "";
+                        OutputFilePath = "";
 
                         if (ConvertWorker == null)
                         {
                             //---測試用
-                            OuputFilePath = DirectoryPath + "\\sub" + idx + "_" + UniqueID.ToString() + OutputFormat;
+                            OutputFilePath = DirectoryPath + "\\sub" + idx + "_" + UniqueID.ToString() + OutputFormat;
                         }
                         else
                         {
-                            OuputFilePath = DirectoryPath + "\\" + idx + "_" + UniqueID.ToString() + OutputFormat;
+                            OutputFilePath = DirectoryPath + "\\" + idx + "_" + UniqueID.ToString() + OutputFormat;
                         }
 
-                        if ((File.Exists(OuputFilePath) == false) || (ReTryTime > 10))
+                        if ((File.Exists(OutputFilePath) == false) || (ReTryTime > 10))
                             break;
-                        MyTracer.WriteLine("ReCreate Because : " + OuputFilePath + ", Current Count :" + ReTryTime);
+                        MyTracer.WriteLine("ReCreate Because : " + OutputFilePath + ", Current Count :" + ReTryTime);
                         ReTryTime++;
 
                     }
-                    OutputFiles.Add(OuputFilePath);
+                    OutputFiles.Add(OutputFilePath);
 
                     // -ss before -i seeks the input, so each clip starts at StartSecond in the
                     // source.
@@ -467,7 +467,7 @@ namespace TaldeNo
                     }
                     sCmd += " -y";
 
-                    sCmd += " \"" + EscapeArgument(OuputFilePath) + "\"";
+                    sCmd += " \"" + EscapeArgument(OutputFilePath) + "\"";
 
                     MyTracer.WriteLine("Do : " + sCmd);
                     Process execCmd = new Process();
