@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using System.Net;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using Newtonsoft.Json;
 
 
@@ -55,8 +54,7 @@ namespace TaldeNo
 
         public bool IsFinished()
         {
-            bool ret = IsFinishWork;
-            return ret;
+            return IsFinishWork;
         }
 
         /// <summary>
@@ -256,13 +254,12 @@ namespace TaldeNo
                         }
                         if (win32Exception != null)
                         {
-                            int nativeErrorCode = win32Exception.NativeErrorCode;
-                            mErrResponse.ErrorCode = nativeErrorCode;
+                            mErrResponse.ErrorCode = win32Exception.NativeErrorCode;
                         }
                         else
                         {
                             mErrResponse.ErrorCode = -1; //手動定義的
-                            mErrResponse.ErrorString = $"{mErrResponse.ErrorString}\n{exc.StackTrace}"; ;
+                            mErrResponse.ErrorString = $"{mErrResponse.ErrorString}\n{exc.StackTrace}";
                         }
                         mErrResponse.ErrorKey = $"{mBaiduKey.APIKey}:{mBaiduKey.SecretKey}";
                         ErrorMsgHandler(null, mErrResponse);
@@ -277,21 +274,17 @@ namespace TaldeNo
         }
 
 
-        public bool GetBaiduAudioToText(string FilePath, string Lang, ref BaiduSpeechKey TransBaiduKey, ref int DynamicMaxTimeoutInMS)
+        public bool GetBaiduAudioToText(string AudioFilePath, string Lang, ref BaiduSpeechKey TransBaiduKey, ref int DynamicMaxTimeoutInMS)
         {
 
             MyTracer.WriteLine("Start To GetBaiduAudioToText...");
             MyTracer.WriteLine("Current DynamicMaxTimeoutInMS : " + DynamicMaxTimeoutInMS);
-            string AudioFilePath = FilePath;
 
-            BaiduSpeechKey mBaiduKey = WelsaRexObject.GetBaiduAPIKey();
-            TransBaiduKey = mBaiduKey;
+            TransBaiduKey = WelsaRexObject.GetBaiduAPIKey();
 
-            string API_KEY = TransBaiduKey.APIKey;
-            string SECRET_KEY = TransBaiduKey.SecretKey;
             string Cuid = "com.sollano.phone2pc";
             string TokenURL = TokenUrl + "?grant_type=client_credentials&client_id=" +
-                API_KEY + "&client_secret=" + SECRET_KEY;
+                TransBaiduKey.APIKey + "&client_secret=" + TransBaiduKey.SecretKey;
 
             string tokenResult = "";
             MyTracer.WriteLine("Get Baido Token...");
@@ -310,11 +303,10 @@ namespace TaldeNo
                 req.ReadWriteTimeout = DynamicMaxTimeoutInMS;
                 req.Timeout = DynamicMaxTimeoutInMS;
                 req.Method = "GET";
-                Encoding myEncoding = Encoding.GetEncoding("UTF-8");
 
                 using (WebResponse wr = req.GetResponse())
                 {
-                    using (StreamReader tokenReader = new StreamReader(wr.GetResponseStream(), myEncoding))
+                    using (StreamReader tokenReader = new StreamReader(wr.GetResponseStream(), Encoding.UTF8))
                     {
                         tokenResult = tokenReader.ReadToEnd();
                     }
@@ -355,8 +347,8 @@ namespace TaldeNo
             string SpeechBase64 = Convert.ToBase64String(File.ReadAllBytes(AudioFilePath));
 
             mBaiduParameter.format = "wav";
-            mBaiduParameter.rate = 16000;
-            mBaiduParameter.channel = 1;
+            mBaiduParameter.rate = UseFFMPEG.SampleRate16000;
+            mBaiduParameter.channel = UseFFMPEG.Channel1;
             mBaiduParameter.token = access_token;
             mBaiduParameter.cuid = Cuid;
             mBaiduParameter.len = (int)fileInfo.Length;
@@ -365,9 +357,8 @@ namespace TaldeNo
 
             string TransJson = JsonConvert.SerializeObject(mBaiduParameter);
 
-            string url = ServerUrl;
             MyTracer.WriteLine("Audio Translate...");
-            AudioReq = (HttpWebRequest)WebRequest.Create(url);
+            AudioReq = (HttpWebRequest)WebRequest.Create(ServerUrl);
             if (DynamicMaxTimeoutInMS <= 60000)
             {
                 DynamicMaxTimeoutInMS = 60000;

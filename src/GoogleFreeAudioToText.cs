@@ -3,8 +3,6 @@ using System.Threading;
 using System.IO;
 using System.Net;
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using Newtonsoft.Json;
 
 
 namespace TaldeNo
@@ -48,8 +46,7 @@ namespace TaldeNo
 
         public bool IsFinished()
         {
-            bool ret = IsFinishWork;
-            return ret;
+            return IsFinishWork;
         }
 
         /// <summary>
@@ -124,7 +121,7 @@ namespace TaldeNo
                             !File.Exists(Sub_AudioFilePath1) ||
                             !File.Exists(Sub_AudioFilePath2))
                         {
-                            MyTracer.WriteLine($"create new two by split AudioFilePath");
+                            MyTracer.WriteLine("create new two by split AudioFilePath");
                             // The pieces are requested as 16-bit mono 16000 Hz wav files, which
                             // matches the content type that GetGoogleAudioToText_half declares.
                             List<string> mList = UseFFMPEG.CutAudioToAudios(null, AudioFilePath, 15,
@@ -298,13 +295,12 @@ namespace TaldeNo
                         }
                         if (win32Exception != null)
                         {
-                            int nativeErrorCode = win32Exception.NativeErrorCode;
-                            mErrResponse.ErrorCode = nativeErrorCode;
+                            mErrResponse.ErrorCode = win32Exception.NativeErrorCode;
                         }
                         else
                         {
                             mErrResponse.ErrorCode = -1; //手動定義的
-                            mErrResponse.ErrorString = $"{mErrResponse.ErrorString}\n{exc.StackTrace}"; ;
+                            mErrResponse.ErrorString = $"{mErrResponse.ErrorString}\n{exc.StackTrace}";
                         }
                         mErrResponse.ErrorKey = mKey;
                         ErrorMsgHandler(null, mErrResponse);
@@ -325,9 +321,6 @@ namespace TaldeNo
             MyTracer.WriteLine("GetGoogleAudioToText...start");
             MyTracer.WriteLine("Current DynamicMaxTimeoutInMS : " + DynamicMaxTimeoutInMS);
 
-            String InputFile = FilePath;
-            int RecordSampleRate = 16000;
-
             String Key = WelsaRexObject.GetGoogleAPIKey();
             TransGoogleKey = Key;
             string url = ServerUrl + "?output=json&lang=" + Lang + "&key=" + Key;
@@ -335,7 +328,7 @@ namespace TaldeNo
 
             request = WebRequest.Create(url);
             // The log line cuts the URL at "&key=" so the key is not written out.
-            MyTracer.WriteLine($"RequestUrl : " + url.Substring(0, url.IndexOf("&key=")));
+            MyTracer.WriteLine("RequestUrl : " + url.Substring(0, url.IndexOf("&key=")));
             // Timeouts have a 60000 ms floor. Any value at or below that becomes 60000.
             if (DynamicMaxTimeoutInMS <= 60000)
             {
@@ -344,17 +337,17 @@ namespace TaldeNo
             request.Timeout = DynamicMaxTimeoutInMS; //TimeOut也須反應到GetRequestStream和GetResponse上
             request.Method = "POST";
 
-            FileInfo fileInfo = new FileInfo(InputFile);
-            MyTracer.WriteLine($"Request File  : " + InputFile);
+            FileInfo fileInfo = new FileInfo(FilePath);
+            MyTracer.WriteLine("Request File  : " + FilePath);
             // Declares raw 16-bit linear PCM at 16000 Hz. The file bytes are sent unchanged, so
             // the file has to be in that layout.
-            request.ContentType = "audio/l16; rate=" + RecordSampleRate.ToString();
+            request.ContentType = "audio/l16; rate=" + UseFFMPEG.SampleRate16000;
             // ContentLength is the file size on disk, and the loop below copies the whole file.
             request.ContentLength = fileInfo.Length;
-            MyTracer.WriteLine($"Request File Length  : " + fileInfo.Length);
+            MyTracer.WriteLine("Request File Length  : " + fileInfo.Length);
 
 
-            MyTracer.WriteLine($"Start To  GetRequestStream");
+            MyTracer.WriteLine("Start To  GetRequestStream");
             // Timing starts before the upload, so the measured time covers both upload and
             // recognition.
             DateTime PrevReqTime = DateTime.Now;
@@ -371,7 +364,7 @@ namespace TaldeNo
 
 
 
-            using (FileStream fileStream = new FileStream(InputFile,
+            using (FileStream fileStream = new FileStream(FilePath,
                                                           FileMode.Open,
                                                           FileAccess.Read,
                                                           FileShare.ReadWrite))
@@ -387,8 +380,8 @@ namespace TaldeNo
             }
             requestStream.Close();
 
-            MyTracer.WriteLine($"GetRequestStream...end");
-            MyTracer.WriteLine($"Start To  GetResponse");
+            MyTracer.WriteLine("GetRequestStream...end");
+            MyTracer.WriteLine("Start To  GetResponse");
             // Blocks until the service answers or the request timeout expires.
             response = request.GetResponse();
             requestStream = response.GetResponseStream();
@@ -419,7 +412,7 @@ namespace TaldeNo
             sr.Close();
             requestStream.Close();
             response.Close();
-            MyTracer.WriteLine($"GetResponse...end");
+            MyTracer.WriteLine("GetResponse...end");
             // Cleared so that an Abort after completion does nothing.
             response = null;
             request = null;
@@ -438,9 +431,6 @@ namespace TaldeNo
             MyTracer.WriteLine("GetGoogleAudioToText_half...start");
             MyTracer.WriteLine("Current DynamicMaxTimeoutInMS : " + DynamicMaxTimeoutInMS);
 
-            String InputFile = FilePath;
-            int RecordSampleRate = 16000;
-
             String Key = WelsaRexObject.GetGoogleAPIKey();
             TransGoogleKey = Key;
             string url = ServerUrl + "?output=json&lang=" + Lang + "&key=" + Key;
@@ -455,14 +445,14 @@ namespace TaldeNo
             request.Timeout = DynamicMaxTimeoutInMS; //TimeOut也須反應到GetRequestStream和GetResponse上
             request.Method = "POST";
 
-            FileInfo fileInfo = new FileInfo(InputFile);
-            MyTracer.WriteLine($"Request File  : " + InputFile);
-            request.ContentType = "audio/l16; rate=" + RecordSampleRate.ToString();
+            FileInfo fileInfo = new FileInfo(FilePath);
+            MyTracer.WriteLine("Request File  : " + FilePath);
+            request.ContentType = "audio/l16; rate=" + UseFFMPEG.SampleRate16000;
             request.ContentLength = fileInfo.Length;
-            MyTracer.WriteLine($"Request File Length  : " + fileInfo.Length);
+            MyTracer.WriteLine("Request File Length  : " + fileInfo.Length);
 
 
-            MyTracer.WriteLine($"Start To  GetRequestStream");
+            MyTracer.WriteLine("Start To  GetRequestStream");
             DateTime PrevReqTime = DateTime.Now;
             Stream requestStream = request.GetRequestStream();
             //DynamicMaxTimeoutInMS 是給 GetResponse 和 GetRequestStream 參考
@@ -475,7 +465,7 @@ namespace TaldeNo
             requestStream.WriteTimeout = DynamicMaxTimeoutInMS;
 
 
-            using (FileStream fileStream = new FileStream(InputFile,
+            using (FileStream fileStream = new FileStream(FilePath,
                                                           FileMode.Open,
                                                           FileAccess.Read,
                                                           FileShare.ReadWrite))
@@ -490,8 +480,8 @@ namespace TaldeNo
             }
             requestStream.Close();
 
-            MyTracer.WriteLine($"GetRequestStream...end");
-            MyTracer.WriteLine($"Start To  GetResponse");
+            MyTracer.WriteLine("GetRequestStream...end");
+            MyTracer.WriteLine("Start To  GetResponse");
             response = request.GetResponse();
             requestStream = response.GetResponseStream();
             //DynamicMaxTimeoutInMS 是給 GetResponse 和 GetRequestStream 參考
@@ -520,13 +510,12 @@ namespace TaldeNo
             sr.Close();
             requestStream.Close();
             response.Close();
-            MyTracer.WriteLine($"GetResponse...end");
+            MyTracer.WriteLine("GetResponse...end");
             response = null;
             request = null;
 
             string Result = GoogleResponse;
 
-            string strResult = Result;
             try
             {
                 // Takes the first transcript value in the whole body, which is the text between
@@ -534,10 +523,10 @@ namespace TaldeNo
                 // world","confidence":0.9} gives hello world. A missing token or closing quote
                 // yields an empty string.
                 string strToken = "transcript\":\"";
-                int i = strResult.IndexOf(strToken);
+                int i = GoogleResponse.IndexOf(strToken);
                 if (i != -1)
                 {
-                    string strTemp = strResult.Substring(i + strToken.Length);
+                    string strTemp = GoogleResponse.Substring(i + strToken.Length);
                     int j = strTemp.IndexOf("\"");
                     if (j != -1)
                     {
@@ -579,14 +568,13 @@ namespace TaldeNo
         {
             string Result = GoogleResponse;
 
-            string strResult = Result;
             try
             {
                 string strToken = "transcript\":\"";
-                int i = strResult.IndexOf(strToken);
+                int i = GoogleResponse.IndexOf(strToken);
                 if (i != -1)
                 {
-                    string strTemp = strResult.Substring(i + strToken.Length);
+                    string strTemp = GoogleResponse.Substring(i + strToken.Length);
                     int j = strTemp.IndexOf("\"");
                     if (j != -1)
                     {
@@ -619,7 +607,7 @@ namespace TaldeNo
                 mErrResponse.ErrorKey = mKey;
                 mErrResponse.mErrorType = ErrorType.SollaNoError;
                 mErrResponse.ErrorCode = (int)SollanoErrorCode.Google_NoAudioText;
-                mErrResponse.ErrorString = strResult;
+                mErrResponse.ErrorString = GoogleResponse;
                 ErrorMsgHandler(GUID, mErrResponse);
             }
             else

@@ -103,8 +103,6 @@ namespace TaldeNo
         /// </summary>
         public static bool IsValidffMpeg()
         {
-            string ffMpegExecuteFile = ffMpegFolderPath + "ffmpeg.exe";
-
             // Skip starting a process when the file is absent; Process.Start would throw anyway.
             if (IsffMpegExistInFolder() == false)
             {
@@ -113,11 +111,9 @@ namespace TaldeNo
             MyTracer.WriteLine("Check Version");
             try
             {
-                string sCmd = "-version";
-
                 Process execCmd = new Process();
                 execCmd.StartInfo.FileName = ffMpegFolderPath + "ffmpeg.exe";
-                execCmd.StartInfo.Arguments = sCmd;
+                execCmd.StartInfo.Arguments = "-version";
                 execCmd.StartInfo.CreateNoWindow = true;
                 execCmd.StartInfo.UseShellExecute = false;
                 execCmd.StartInfo.RedirectStandardOutput = true;
@@ -150,7 +146,7 @@ namespace TaldeNo
                     return false;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Any failure to start or read the process counts as an unusable executable.
                 return false;
@@ -208,7 +204,7 @@ namespace TaldeNo
                         return false;
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     return false;
                 }
@@ -269,13 +265,10 @@ namespace TaldeNo
                             // treat values of zero or less as invalid.
                             if (Times.Length != 3)
                                 return -1; //-1 表示時間報錯
-                            string Hour_Str = Times[0];
-                            string Minute_Str = Times[1];
-                            string Second_Str = Times[2];
                             // ffmpeg always writes a decimal point, whatever the machine's locale.
-                            Hour = Double.Parse(Hour_Str, CultureInfo.InvariantCulture);
-                            Minute = Double.Parse(Minute_Str, CultureInfo.InvariantCulture);
-                            Second = Double.Parse(Second_Str, CultureInfo.InvariantCulture);
+                            Hour = Double.Parse(Times[0], CultureInfo.InvariantCulture);
+                            Minute = Double.Parse(Times[1], CultureInfo.InvariantCulture);
+                            Second = Double.Parse(Times[2], CultureInfo.InvariantCulture);
                         }
                     }
                 }
@@ -409,7 +402,7 @@ namespace TaldeNo
                 }
 
                 // Rounds up so the remainder becomes a shorter last clip; 125/60 = 2.08 gives 3.
-                int Count = Convert.ToInt32(Math.Ceiling((double)aDuration / MaxSeconds));
+                int Count = Convert.ToInt32(Math.Ceiling(aDuration / MaxSeconds));
 
                 if (Directory.Exists(DirectoryPath) == false)
                     Directory.CreateDirectory(DirectoryPath);
@@ -509,7 +502,7 @@ namespace TaldeNo
                         // Fraction of clips done from 0 to 1, for example 2 of 3 gives 0.667. It
                         // travels in the WorkerChanged payload because the percent argument is
                         // always 0.
-                        ProgressChanged.WorkProgress = (double)(idx + 1) / (double)Count;
+                        ProgressChanged.WorkProgress = (double)(idx + 1) / Count;
                         ConvertWorker.ReportProgress(0, ProgressChanged);
                     }
 

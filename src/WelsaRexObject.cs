@@ -7,10 +7,6 @@ using System.Threading;
 
 namespace TaldeNo
 {
-    #region Define
- 
-    #endregion
-
     #region Response
     public class ResponseData
     {
@@ -397,8 +393,7 @@ namespace TaldeNo
             }
             else if (OnlineSTTType == ConvertWorkerParameter.BaiduSDK)
             {
-                BaiduSpeechKey TmpBaiduKey;
-                TmpBaiduKey = GetBaiduAPIKey();
+                BaiduSpeechKey TmpBaiduKey = GetBaiduAPIKey();
                 if (TmpBaiduKey == null)
                     return APIRetCode.BaiduKeyListError;
                 // A stored key with an empty API key or secret counts as a missing list. A null
@@ -696,7 +691,7 @@ namespace TaldeNo
                         // Fraction in the range 0 to 1, not a percent: with 4 clips the reports
                         // are 0.25, 0.5, 0.75 and 1.0. The int argument to ReportProgress stays 0
                         // because the real value travels in the state object.
-                        MsgObj.WorkProgress = (double)(i+1) / (double)AudioFiles.Count;
+                        MsgObj.WorkProgress = (double)(i+1) / AudioFiles.Count;
                         MsgObj.WorkFilePath = tmpfile;
                         ConvertWorker.ReportProgress(0, MsgObj);
                     }
@@ -756,8 +751,7 @@ namespace TaldeNo
                         Ex_Win32 = Ex.InnerException as Win32Exception;
                     if (Ex_Win32 != null)
                     {
-                        int code = Ex_Win32.NativeErrorCode;
-                        MsgObj.ErrorCode = code;
+                        MsgObj.ErrorCode = Ex_Win32.NativeErrorCode;
                     }
                     else
                     {
