@@ -392,21 +392,12 @@ namespace TaldeNo
             DynamicMaxTimeoutInMS = (int)RealWorkTime;
             MyTracer.WriteLine("Parse Translate result...");
             string SimpleText = "";
-            int ErrorCode;
-
-            try
+            BaiduResponse mBaiduResponse = JsonConvert.DeserializeObject<BaiduResponse>(TranResult);
+            int ErrorCode = mBaiduResponse.err_no;
+            // A success code with an empty result list still reports success, with empty text.
+            if (mBaiduResponse.result != null && mBaiduResponse.result.Count > 0)
             {
-                BaiduResponse mBaiduResponse = JsonConvert.DeserializeObject<BaiduResponse>(TranResult);
-                ErrorCode = mBaiduResponse.err_no;
-                // A success code with an empty result list still reports success, with empty text.
-                if (mBaiduResponse.result != null && mBaiduResponse.result.Count > 0)
-                {
-                    SimpleText = mBaiduResponse.result[0];
-                }
-            }
-            catch (Exception)
-            {
-                throw;
+                SimpleText = mBaiduResponse.result[0];
             }
 
 
